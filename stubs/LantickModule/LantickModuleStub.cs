@@ -142,11 +142,11 @@ public sealed class LantickModuleStub : IDisposable
                 var output = Number("inv");
                 return IsOutput(output) && Switch(output, !_channels[output - 1]);
             case "trg":
-                return Timed(Number("trg"), 0, TriggerUnits, 0, repeat: false);
+                return Timed(Number("trg"), 0, TriggerUnits, 0);
             case "imp":
-                return Timed(Number("imp"), Number("d"), Number("t"), 0, repeat: false);
+                return Timed(Number("imp"), Number("d"), Number("t"), 0);
             case "bl":
-                return Number("t") > 0 && Number("p") > 0 && Timed(Number("bl"), 0, Number("t"), Number("p"), repeat: true);
+                return Number("t") > 0 && Number("p") > 0 && Timed(Number("bl"), 0, Number("t"), Number("p"));
             case "set":
                 return SetPattern(query["set"] ?? string.Empty);
             case "cnt":
@@ -159,9 +159,9 @@ public sealed class LantickModuleStub : IDisposable
                 return true;
             case "sh":
                 return Shutter(Number("sh"), query["cmd"], query["pos"]);
-            case "sim":
+            case "sim" when query["sim"] is "0" or "1":
                 _simulation = query["sim"] == "1";
-                return query["sim"] is "0" or "1";
+                return true;
             default:
                 return false;
         }
@@ -191,8 +191,8 @@ public sealed class LantickModuleStub : IDisposable
         }
     }
 
-    /// <summary>After delay: on for onTime, then off; with repeat, off for offTime and again. Times in 100 ms units.</summary>
-    private bool Timed(int output, int delay, int onTime, int offTime, bool repeat)
+    /// <summary>After delay: on for onTime, then off; with an offTime (blink), off for it and again. Times in 100 ms units.</summary>
+    private bool Timed(int output, int delay, int onTime, int offTime)
     {
         if (!IsOutput(output) || delay < 0 || onTime < 0)
         {
@@ -209,7 +209,7 @@ public sealed class LantickModuleStub : IDisposable
             {
                 return;
             }
-            while (await SwitchLaterAsync(output, generation, onTime, false) && repeat
+            while (await SwitchLaterAsync(output, generation, onTime, false) && offTime > 0
                    && await SwitchLaterAsync(output, generation, offTime, true))
             {
             }
