@@ -255,7 +255,7 @@ namespace RalteVex.Lantic
 
             // With no model known, 16 outputs are assumed, which is the same fallback
             // ValidateOutput uses.
-            var pattern = LantickHttpProtocol.BuildSetPattern(_model?.OutputCount ?? 16, actions);
+            var pattern = LantickHttpProtocol.BuildSetPattern(_model?.OutputCount ?? LantickModel.MaxChannels, actions);
             return ExecuteCommandAsync("SetOutputs(" + pattern + ")", LantickHttpProtocol.SetOutputs(pattern), cancellationToken);
         }
 
@@ -265,7 +265,7 @@ namespace RalteVex.Lantic
             // Checked before building the dictionary so a module without outputs fails with
             // NotSupportedException, not a range error.
             EnsureHasOutputs();
-            var count = _model?.OutputCount ?? 16;
+            var count = _model?.OutputCount ?? LantickModel.MaxChannels;
             // Every output from 1 to count is set. An unknown model gives 16 entries.
             var actions = Enumerable.Range(1, count).ToDictionary(o => o, _ => on ? LantickOutputAction.On : LantickOutputAction.Off);
             return SetOutputsAsync(actions, cancellationToken);
@@ -276,7 +276,7 @@ namespace RalteVex.Lantic
         {
             // Counters are addressed by channel, which can exceed the output range; 16 is assumed
             // while the model is unknown.
-            var limit = _model?.ChannelCount ?? 16;
+            var limit = _model?.ChannelCount ?? LantickModel.MaxChannels;
             if (channel < 1 || channel > limit)
             {
                 throw new ArgumentOutOfRangeException(nameof(channel), channel, $"{_model?.Name ?? "LanTick"} has channels 1..{limit}.");
@@ -538,7 +538,7 @@ namespace RalteVex.Lantic
             EnsureHasOutputs();
             // With no model known yet, 16 outputs are assumed. A detected model may narrow the
             // range afterwards.
-            var limit = _model?.OutputCount ?? 16;
+            var limit = _model?.OutputCount ?? LantickModel.MaxChannels;
             if (output < 1 || output > limit)
             {
                 throw new ArgumentOutOfRangeException(nameof(output), output, $"{_model?.Name ?? "LanTick"} has outputs 1..{limit}.");

@@ -154,7 +154,7 @@ namespace RalteVex.Lantic {
             {
                 // Always 1..16 whatever the model. The parser must provide at least 16 names or
                 // this indexer can throw IndexOutOfRangeException.
-                if (channel < 1 || channel > 16)
+                if (channel < 1 || channel > LantickModel.MaxChannels)
                 {
                     throw new ArgumentOutOfRangeException(nameof(channel), channel, "Channel must be in range 1..16.");
                 }
