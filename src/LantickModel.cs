@@ -92,7 +92,7 @@ public sealed partial record LantickModel
 
     /// <summary>
     /// Module can position shutters exactly: it has outputs and 230 V inputs.
-    /// Otherwise only ON/OFF simulation is possible (<see cref="LantickController.SimulateShutterPressAsync"/>).
+    /// Otherwise only ON/OFF simulation is possible (<see cref="LantickClient.ControlShutterAsync"/>).
     /// </summary>
     public bool SupportsShutterPositioning => ShutterCount > 0 && HasInputs;
 

@@ -2,7 +2,7 @@ namespace RalteVex.Lantic;
 
 /// <summary>State of one output (shutter/relay channel).</summary>
 /// <param name="Number">Output index 1..<see cref="LantickModel.OutputCount"/>.</param>
-/// <param name="IsOn">Output is on (`on` array in `getvalues.cgi`). For shutters, the UP/DOWN coil connected to this output is active.</param>
+/// <param name="IsOn">Output is on (`on` element of `/status.xml`). For shutters, the UP/DOWN coil connected to this output is active.</param>
 /// <param name="IsCoilActive">Electrical state of output from `out` array. Normally equals <see cref="IsOn"/> (high-active management).</param>
 /// <param name="Counter">Controller's change counter for this channel.</param>
 public sealed record LantickOutputState(

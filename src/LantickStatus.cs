@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace RalteVex.Lantic;
 
-/// <summary>Snapshot of entire module state read from `getvalues.cgi`.</summary>
+/// <summary>Snapshot of entire module state read from `/status.xml`.</summary>
 public sealed class LantickStatus
 {
     /// <summary>
