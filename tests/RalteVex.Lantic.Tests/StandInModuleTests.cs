@@ -5,14 +5,14 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace RalteVex.Lantic.Tests;
 
-/// <summary>One test a job of JOBS.md, against the stand-in module (PE-4-4) started for each test.</summary>
-public sealed class JobTests : IDisposable
+/// <summary>Each public operation of the client, against the stand-in module (PE-4-4) started for each test.</summary>
+public sealed class StandInModuleTests : IDisposable
 {
     private readonly LantickConnectionOptions _options;
     private readonly LantickModuleStub _module;
     private readonly LantickClient _client;
 
-    public JobTests()
+    public StandInModuleTests()
     {
         _options = new LantickConnectionOptions { Host = "127.0.0.1", Port = FreePort(), Password = "secret" };
         _module = new LantickModuleStub(new LantickModuleOptions
@@ -38,7 +38,7 @@ public sealed class JobTests : IDisposable
     }
 
     [Fact]
-    public void Job01_ModelFromProductName()
+    public void ModelFromProductName()
     {
         Assert.Same(LantickModel.Pe44, LantickModel.FromProductName("PE-4-4"));
         Assert.Equal(new LantickModel("PE-3-5", 3, 5), LantickModel.FromName("XY 3-5"));
@@ -50,7 +50,7 @@ public sealed class JobTests : IDisposable
     }
 
     [Fact]
-    public async Task Job02_Status()
+    public async Task Status()
     {
         var status = await _client.GetStatusAsync();
 
@@ -62,14 +62,14 @@ public sealed class JobTests : IDisposable
     }
 
     [Fact]
-    public async Task Job03_ChannelNames()
+    public async Task ChannelNames()
     {
         var names = await _client.GetChannelNamesAsync();
         Assert.Equal(("Light", "Gate", "", "Hall"), (names[1], names[2], names[16], names.UserName));
     }
 
     [Fact]
-    public async Task Job04_Login()
+    public async Task Login()
     {
         var info = await _client.LoginAsync();
 
@@ -78,7 +78,7 @@ public sealed class JobTests : IDisposable
     }
 
     [Fact]
-    public async Task Job04_WrongOrMissingCredentialsAreRejected()
+    public async Task WrongOrMissingCredentialsAreRejected()
     {
         using var wrong = new LantickClient(new LantickConnectionOptions { Host = "127.0.0.1", Port = _options.Port, Password = "wrong" });
         await Assert.ThrowsAsync<LantickAuthenticationException>(() => wrong.LoginAsync());
@@ -91,7 +91,7 @@ public sealed class JobTests : IDisposable
     }
 
     [Fact]
-    public async Task Job05_Health()
+    public async Task Health()
     {
         var health = await _client.CheckHealthAsync();
         Assert.Equal((true, true, LantickModel.Pe44), (health.IsHealthy, health.CredentialsValid, health.Model));
@@ -104,7 +104,7 @@ public sealed class JobTests : IDisposable
     }
 
     [Fact]
-    public async Task Job06_SwitchOneOutput()
+    public async Task SwitchOneOutput()
     {
         await _client.TurnOnAsync(1);
         await _client.SetOutputAsync(2, true);
@@ -117,7 +117,7 @@ public sealed class JobTests : IDisposable
     }
 
     [Fact]
-    public async Task Job07_TimedOutput()
+    public async Task TimedOutput()
     {
         Assert.True((await _client.TriggerAsync(1)).IsOutputOn(1));
         Assert.True((await _client.PulseAsync(2, TimeSpan.FromMilliseconds(200))).IsOutputOn(2));
@@ -136,7 +136,7 @@ public sealed class JobTests : IDisposable
     }
 
     [Fact]
-    public async Task Job08_SwitchSeveralOrAllOutputs()
+    public async Task SwitchSeveralOrAllOutputs()
     {
         await _client.TurnOnAsync(2);
         var status = await _client.SetOutputsAsync(new Dictionary<int, LantickOutputAction>
@@ -150,7 +150,7 @@ public sealed class JobTests : IDisposable
     }
 
     [Fact]
-    public async Task Job09_Counters()
+    public async Task Counters()
     {
         await _client.SetCounterAsync(1, uint.MaxValue);
         await _client.SetInputCounterAsync(2, 7);
@@ -162,7 +162,7 @@ public sealed class JobTests : IDisposable
     }
 
     [Fact]
-    public async Task Job10_Shutters()
+    public async Task Shutters()
     {
         Assert.Equal("0100000000000000", (await _client.ControlShutterAsync(1, LantickShutterCommand.Down)).RawOn);
         Assert.Equal("1000000000000000", (await _client.ControlShutterAsync(1, LantickShutterCommand.Up)).RawOn);
@@ -173,14 +173,14 @@ public sealed class JobTests : IDisposable
     }
 
     [Fact]
-    public async Task Job11_InputSimulation()
+    public async Task InputSimulation()
     {
         Assert.True((await _client.SetInputSimulationAsync(true)).InputSimulationActive);
         Assert.False((await _client.SetInputSimulationAsync(false)).InputSimulationActive);
     }
 
     [Fact]
-    public async Task Job12_DiagnosticsKeepTheNewestRequests()
+    public async Task DiagnosticsKeepTheNewestRequests()
     {
         _options.DiagnosticLogCapacity = 2;
         _options.Password = "wrong";
@@ -197,7 +197,7 @@ public sealed class JobTests : IDisposable
     }
 
     [Fact]
-    public async Task Job13_ClientFromDependencyInjection()
+    public async Task ClientFromDependencyInjection()
     {
         using var services = new ServiceCollection().AddLantick().BuildServiceProvider();
         using var client = services.GetRequiredService<ILantickClientFactory>().Create(_options);
